@@ -583,6 +583,7 @@ namespace eNet
             {
                 appFuncBtns = new ArrayList();
             }
+            appFuncBtns.Clear();
 
             if (Icon1 == null)
             {
