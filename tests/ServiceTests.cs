@@ -22,7 +22,7 @@ namespace eNet.Tests
                 };
                 Assert.False(plugin.Ready);
 
-                ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(eNetPlugin).Assembly.Location), "eNetService.exe"))
+                ProcessStartInfo start = new ProcessStartInfo(Path.Combine(new MultiLanguage.CMultiLang().getInstallPath(), "eNetService.exe"))
                 {
                     UseShellExecute = false,
                     RedirectStandardInput = true,

@@ -53,7 +53,7 @@ namespace eNet.Tests
                 eNetPlugin plugin = new eNetPlugin();
                 ImageRadio[] buttons = plugin.AppFuncBtns.Cast<ImageRadio>().ToArray();
                 MainControl page = (MainControl)plugin.AppPage;
-                Process tray = Process.Start(Path.Combine(Path.GetDirectoryName(typeof(eNetPlugin).Assembly.Location), "eNMTray.exe"), "0");
+                Process tray = Process.Start(Path.Combine(new MultiLanguage.CMultiLang().getInstallPath(), "eNMTray.exe"), "0");
                 try
                 {
                     Assert.True(Ui.Pump(() => plugin.Tooltip == "eNet is connected" && buttons.All(b => b.Enabled), 20000));
