@@ -465,6 +465,8 @@ namespace eNet
 	        szeNetConnected = multiLangText.getText("IDS_BALLOON_STR03");
 	        szeNetDisconnected = multiLangText.getText("IDS_BALLOON_STR04");
             szeNetOff = multiLangText.getText("TAG_WIDGET_DISABLED_LABEL");
+            szeNetConnecting = multiLangText.getText("IDS_BALLOON_CONNECTING");
+            szeNetDisable = multiLangText.getText("IDS_BALLOON_DISABLE");
 			
             // The initial state is eNetOff, so the tooltip starts with the "off" text.
             toolTip = szeNetOff;
@@ -643,12 +645,19 @@ namespace eNet
             appFuncBtns.Add(Icon2);
             appFuncBtns.Add(Icon3);
 
-            // Handlers are attached again on every rebuild. The Disposed handler keeps the fields
-            // and the list in step with the live controls.
+            // Handlers are detached before they are attached, so a button that survives a rebuild
+            // keeps one of each. The Disposed handler keeps the fields and the list in step with
+            // the live controls.
+            Icon1.Disposed -= new EventHandler(AppFunBtn_Disposed);
+            Icon2.Disposed -= new EventHandler(AppFunBtn_Disposed);
+            Icon3.Disposed -= new EventHandler(AppFunBtn_Disposed);
             Icon1.Disposed += new EventHandler(AppFunBtn_Disposed);
             Icon2.Disposed += new EventHandler(AppFunBtn_Disposed);
             Icon3.Disposed += new EventHandler(AppFunBtn_Disposed);
 
+            Icon1.CheckedChanged -= new EventHandler(Icon1CheckChange);
+            Icon2.CheckedChanged -= new EventHandler(Icon2CheckChange);
+            Icon3.CheckedChanged -= new EventHandler(Icon3CheckChange);
             Icon1.CheckedChanged += new EventHandler(Icon1CheckChange);
             Icon2.CheckedChanged += new EventHandler(Icon2CheckChange);
             Icon3.CheckedChanged += new EventHandler(Icon3CheckChange);

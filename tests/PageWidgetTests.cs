@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Alririo.Empowering.Windows.Forms;
@@ -76,6 +77,9 @@ namespace eNet.Tests
                 Assert.Same(before[2], after[2]);
                 Assert.False(after[1].IsDisposed);
                 Assert.Equal("Profile Manager", after[1].Text);
+                // The buttons that survive the rebuild keep one handler each, not one per rebuild.
+                FieldInfo checkedChanged = typeof(ImageRadio).GetField("CheckedChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Single(((Delegate)checkedChanged.GetValue(after[0])).GetInvocationList());
 
                 foreach (ImageRadio button in after) button.Dispose();
                 Assert.DoesNotContain(plugin.AppFuncBtns.Cast<ImageRadio>(), b => b.IsDisposed || after.Contains(b));
