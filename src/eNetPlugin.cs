@@ -146,7 +146,7 @@ namespace eNet
                     SID_IDENTIFIER_AUTHORITY NtAuthority = new SID_IDENTIFIER_AUTHORITY();
                     // The identifier authority is a 6-byte big-endian value, so the last byte
                     // carries SECURITY_NT_AUTHORITY (5).
-                    NtAuthority.value = new byte[] { 0, 0, 0, 0, 0, 5 };
+                    NtAuthority.value = new byte[] { 0, 0, 0, 0, 0, SECURITY_NT_AUTHORITY };
                     IntPtr Guest = IntPtr.Zero;
                     // Two sub-authorities, 32 (built-in domain) and 546 (Guests), make the
                     // well-known BUILTIN\Guests SID.
@@ -173,9 +173,9 @@ namespace eNet
 
                                 // The token is still open and owns the group SIDs, so only the SID
                                 // built here and the buffer are freed before returning.
-                                if (IsValidSid(saa.Sid) && EqualSid(saa.Sid, (IntPtr)Guest))
+                                if (IsValidSid(saa.Sid) && EqualSid(saa.Sid, Guest))
                                 {
-                                    FreeSid((IntPtr)Guest);
+                                    FreeSid(Guest);
                                     Marshal.FreeHGlobal(tgPtr);
                                     // This early return must free the same two allocations as the
                                     // normal path below.
@@ -191,7 +191,7 @@ namespace eNet
                     }
 
                     Marshal.FreeHGlobal(tgPtr);
-                    FreeSid((IntPtr)Guest);
+                    FreeSid(Guest);
                 }
 
                 return false;
