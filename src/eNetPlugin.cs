@@ -516,6 +516,7 @@ namespace eNet
         const int ALRIRIO_eNET_TRAY_ENABLE_LID            = 1336;
         const int ALRIRIO_eNET_TRAY_DISABLE_BUTTON_LID    = 1337;
         const int ALRIRIO_eNET_TRAY_PROFILE_INDEX_LID     = 1290;
+        const int ALRIRIO_eNET_TRAY_OFF_ID                = 1345;
         const int ALRIRIO_eNET_UI_UPDATE                  = 1293;
         const int ALRIRIO_eNET_WIDGET_UPDATE              = 1294;
         const int ALRIRIO_eNET_UI_UPDATE_PROFILE          = 1292;
@@ -1091,7 +1092,7 @@ namespace eNet
                     break;
                 default:
                     appHoverImage.Add(eNetPluginCommonResources.eNetDisabled);
-                    toolTip = "Alririo eNet Management";
+                    toolTip = appName;
                     appFormImage = eNetPluginCommonResources.AppFormImageDisabled;
                     
                     break;
@@ -1202,7 +1203,7 @@ namespace eNet
 
                 if (appPage != null)
                 {
-                    PostMessage(appPage.eNet.Handle, 1345, IntPtr.Zero, IntPtr.Zero);
+                    PostMessage(appPage.eNet.Handle, ALRIRIO_eNET_TRAY_OFF_ID, IntPtr.Zero, IntPtr.Zero);
                 }
             }
             else
