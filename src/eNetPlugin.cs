@@ -669,7 +669,7 @@ namespace eNet
         /// </summary>
         public void Icon1CheckChange(object sender, System.EventArgs e)
         {
-            if (Icon1.Checked == true)
+            if (Icon1.Checked)
             {
                 appPage.eNet.Visible = true;
                 appPage.pfMgr.Visible = false;
@@ -678,7 +678,7 @@ namespace eNet
         }
         public void Icon2CheckChange(object sender, System.EventArgs e)
         {
-            if (Icon2.Checked == true)
+            if (Icon2.Checked)
             {
                 appPage.eNet.Visible = false;
                 appPage.pfMgr.Visible = true;
@@ -687,7 +687,7 @@ namespace eNet
         }
         public void Icon3CheckChange(object sender, System.EventArgs e)
         {
-            if (Icon3.Checked == true)
+            if (Icon3.Checked)
             {
                 appPage.eNet.Visible = false;
                 appPage.pfMgr.Visible = false;
@@ -714,12 +714,10 @@ namespace eNet
             {
                 if (versionCollection == null)
                 {
-                    string stringBuffer = null;
                     versionCollection = new StringCollection();
                     // Gives AppName followed by major, two-digit minor and four-digit build. For
                     // example, 2.5.123 becomes "Alririo eNet Management,2.05.0123".
-                    stringBuffer = String.Format("{0},{1}.{2:D2}.{3:D4}", AppName, version.Major, version.Minor, version.Build);
-                    versionCollection.Add(stringBuffer);
+                    versionCollection.Add(String.Format("{0},{1}.{2:D2}.{3:D4}", AppName, version.Major, version.Minor, version.Build));
                 }
                 return versionCollection;
             }
@@ -815,7 +813,7 @@ namespace eNet
                 {
                     // The last argument tells the widget whether the page already exists. The post
                     // that follows lets the page react to the widget appearing.
-                    widget = new eNetWidget(multiLangText, Handle, appPage == null ? false : true);
+                    widget = new eNetWidget(multiLangText, Handle, appPage != null);
                     widget.Disposed += new EventHandler(eNetWidget_Disposed);
 
                     if (appPage != null)
@@ -850,7 +848,7 @@ namespace eNet
                 {
                     // The widget and the page notify each other whenever one of them is created or
                     // disposed.
-                    appPage = new MainControl(multiLangText, Handle, (widget == null ? false : true));
+                    appPage = new MainControl(multiLangText, Handle, widget != null);
                     appPage.Disposed += new EventHandler(appPage_Disposed);
                     
                     if (widget != null)
@@ -1169,10 +1167,10 @@ namespace eNet
 	        bool found=false;
 	        ServiceController[] services;
             ServiceController svc;
-            services = System.ServiceProcess.ServiceController.GetServices();
+            services = ServiceController.GetServices();
 	        for(int i=0; i < services.Length; i++)
 	        {
-                svc = (ServiceController)services.GetValue(i);
+                svc = services[i];
 		        if(string.Compare(svc.DisplayName, "eNet Service")==0)
 		        {
 			        if(svc.Status==ServiceControllerStatus.Running) 
