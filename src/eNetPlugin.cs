@@ -131,8 +131,6 @@ namespace eNet
 
                 using (WindowsIdentity wi = WindowsIdentity.GetCurrent())
                 {
-                    WindowsPrincipal wp = new WindowsPrincipal(wi);
-
                     //Get Identity Privileges
                     dwLength = 0;
 
@@ -526,16 +524,16 @@ namespace eNet
         /// Private messages from the tray program. base.WndProc is always called afterwards,
         /// including for the ones handled here.
         /// </summary>
-        protected override void WndProc(ref Message m_eNetMSG)
+        protected override void WndProc(ref Message m)
         {
-            switch (m_eNetMSG.Msg)
+            switch (m.Msg)
             {
                 case ALRIRIO_eNET_LAUNCH_BAR_STATE_ID:
                     // The icons and tooltip are only refreshed when the reported state differs
                     // from the current one, so repeated reports cost nothing.
-                    if ((int)m_eNetState != m_eNetMSG.WParam.ToInt32())
+                    if ((int)m_eNetState != m.WParam.ToInt32())
                     {
-                        m_eNetState = (ALRIRIO_eNET_LAUNCH_BAR_STATE)m_eNetMSG.WParam.ToInt32();
+                        m_eNetState = (ALRIRIO_eNET_LAUNCH_BAR_STATE)m.WParam.ToInt32();
                         updateStatus();
                         writelog(string.Format("Current Tray state: {0}",m_eNetState));
                     }
@@ -568,7 +566,7 @@ namespace eNet
                 default:
                     break;
             }
-            base.WndProc(ref m_eNetMSG);      
+            base.WndProc(ref m);      
         }
         #endregion
 
