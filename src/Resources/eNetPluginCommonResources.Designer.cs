@@ -24,9 +24,9 @@ namespace eNet.Resources
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if ((_resMgr == null)) {
-                    global::System.Resources.ResourceManager b = new global::System.Resources.ResourceManager("eNet.Resources.eNetPluginCommon", typeof(eNetPluginCommonResources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("eNet.Resources.eNetPluginCommon", typeof(eNetPluginCommonResources).Assembly);
                     global::System.Threading.Thread.MemoryBarrier();
-                    _resMgr = b;
+                    _resMgr = temp;
                 }
                 return _resMgr;
             }
